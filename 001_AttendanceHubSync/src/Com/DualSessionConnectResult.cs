@@ -1,0 +1,17 @@
+using AttendanceHub.Sync.Domain;
+
+namespace AttendanceHub.Sync.Com;
+
+/// <summary>Result of connecting both LIVE and READ zkemkeeper sessions via ConnectionOwner.</summary>
+public sealed record DualSessionConnectResult(
+    string DeviceKey,
+    int LiveOwnerThreadId,
+    int ReadOwnerThreadId,
+    string LiveApartment,
+    string ReadApartment,
+    int LiveGeneration,
+    int ReadGeneration,
+    ConnectResult LiveConnect,
+    ConnectResult ReadConnect,
+    bool RegEventOk,
+    string RegEventError);

@@ -1,0 +1,13 @@
+namespace AttendanceHub.Sync.Reconciliation;
+
+using AttendanceHub.Sync.Domain;
+
+/// <summary>
+/// Assessment of a device's read-side capability based on probe results.
+/// </summary>
+public sealed record ReadCapabilityAssessment(
+    string DeviceId,
+    DeviceReadCapability Classification,
+    string RecommendedPhase3Path,
+    string Evidence,
+    System.DateTimeOffset AssessedAt);

@@ -1,0 +1,14 @@
+namespace AttendanceHub.Sync.Reconciliation;
+
+using AttendanceHub.Sync.Domain;
+
+/// <summary>
+/// Current sync-window state for a device.
+/// </summary>
+public sealed record WatermarkState(
+    string DeviceId,
+    System.DateTimeOffset? LastPersistedPunch,
+    System.DateTimeOffset? LastAckedPunch,
+    System.TimeSpan Overlap,
+    System.TimeSpan ClockSkewTolerance,
+    System.DateTimeOffset ComputedNextWindowStart);
