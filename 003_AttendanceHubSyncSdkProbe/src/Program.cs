@@ -59,12 +59,12 @@ public static class Program
                     // The window runs one hour back to two minutes ahead, so punches stamped
                     // slightly after local now by clock skew are still included.
                     var read = await session.ReadAttendanceAsync(new AttendanceReadRequest(
-                        from: DateTimeOffset.UtcNow.AddHours(-1),
-                        to: DateTimeOffset.UtcNow.AddMinutes(2),
-                        mode: AttendanceReadMode.ProductionSafe,
-                        maxRecords: 20,
-                        allowLiveFallback: true,
-                        allowRawGeneralLogData: false), default);
+                        Start: DateTimeOffset.UtcNow.AddHours(-1),
+                        End: DateTimeOffset.UtcNow.AddMinutes(2),
+                        Mode: AttendanceReadMode.Auto,
+                        MaxRecords: 20,
+                        AllowFallback: true,
+                        TryTimeWindow: false), default);
                     Console.WriteLine($"Read status={read.Status} api={read.ApiUsed} drain={read.DrainApiUsed} count={read.Records.Count} err={read.Error}");
 
                     if (args.Contains("--validate"))
@@ -78,8 +78,8 @@ public static class Program
                         // zero steps print False.
                         Console.WriteLine($"SESSION gen after recreate={genAfter} RECREATE_OK={genAfter == genBefore + 1}");
                         var read2 = await session.ReadAttendanceAsync(new AttendanceReadRequest(
-                            from: DateTimeOffset.UtcNow.AddMinutes(-15), to: DateTimeOffset.UtcNow.AddMinutes(2),
-                            mode: AttendanceReadMode.ProductionSafe, maxRecords: 5, allowLiveFallback: true, allowRawGeneralLogData: false), default);
+                            Start: DateTimeOffset.UtcNow.AddMinutes(-15), End: DateTimeOffset.UtcNow.AddMinutes(2),
+                            Mode: AttendanceReadMode.Auto, MaxRecords: 5, AllowFallback: true, TryTimeWindow: false), default);
                         Console.WriteLine($"Read after recreate status={read2.Status} api={read2.ApiUsed} count={read2.Records.Count}");
                     }
                     await session.DisconnectAsync(default);

@@ -36,11 +36,11 @@ public sealed record ReconciliationWatermark(
 
         foreach (var punch in persistedRows)
         {
-            var hostReceived = punch.TimeStatus == PunchTimeStatus.HostReceivedTime;
+            var hostReceived = punch.TimeStatus == PunchTimeStatus.Acceptable;
             var acceptableFutureHold = acceptableHorizon is { } horizon
                 && punch.TimeStatus == PunchTimeStatus.FutureHold
                 && punch.PunchTime <= horizon;
-            // Only host-received punches, or future-held punches at or before the horizon, can
+            // Only acceptable punches, or future-held punches at or before the horizon, can
             // move the watermark; with no horizon, future holds never count.
             if (!hostReceived && !acceptableFutureHold) continue;
             if (maxPersisted is null || punch.PunchTime > maxPersisted)

@@ -67,10 +67,10 @@ public sealed class ReconciliationPersistence
         // with none failed, only forward of the persisted watermark, and only
         // when no rejected row lies later than the candidate.
         var horizon = DeviceClock.Now().Add(_futureTolerance);
-        // Only Normal rows and FutureHold rows no later than the horizon count toward the
+        // Only Acceptable rows and FutureHold rows no later than the horizon count toward the
         // watermark; Invalid and Expired rows never move it.
         var durableRows = normalized
-            .Where(p => p.TimeStatus == PunchTimeStatus.Normal ||
+            .Where(p => p.TimeStatus == PunchTimeStatus.Acceptable ||
                         (p.TimeStatus == PunchTimeStatus.FutureHold && p.PunchTime <= horizon))
             .ToList();
 

@@ -1,6 +1,5 @@
 using AttendanceHub.Sync.Com;
 using AttendanceHub.Sync.Workers;
-using AttendanceHub.Sync.Queue;
 using AttendanceHub.Sync.Telemetry;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
@@ -24,8 +23,8 @@ public sealed class DeviceRuntime
 
     /// <summary>
     /// Both sessions use the same address, port, machine number and timeout. They differ only in
-    /// their id suffix, logger category and the final constructor flag, which is false for live and
-    /// true for read.
+    /// their id suffix and logger category; both create event sinks, since the live session must
+    /// raise punches.
     /// </summary>
     public static DeviceRuntime Create(Phase1DeviceConfig config, ILoggerFactory loggerFactory)
     {
@@ -34,7 +33,7 @@ public sealed class DeviceRuntime
             config.Device.DeviceId + ":live",
             config.Device.Ip, config.Device.Port, config.Device.MachineNumber, timeout,
             loggerFactory.CreateLogger("ComSession:live"),
-            false);
+            true);
         var read = new ComSession(
             config.Device.DeviceId + ":read",
             config.Device.Ip, config.Device.Port, config.Device.MachineNumber, timeout,

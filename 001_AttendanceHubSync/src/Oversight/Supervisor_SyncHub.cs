@@ -102,9 +102,9 @@ public sealed class Supervisor : IAsyncDisposable
             // DisposeAsync can drain it; its buffer holds at most 2048 live punches.
             _ingress = new LivePunchIngress(
                 _store, WorkerId, _futureTolerance,
-                bufferCapacity: 2048,
-                logger: _loggerFactory.CreateLogger("LiveIngress:" + WorkerId),
-                retention: _ingestRetention);
+                capacity: 2048,
+                log: _loggerFactory.CreateLogger("LiveIngress:" + WorkerId),
+                ingestRetention: _ingestRetention);
             // ReconciliationPersistence is the CanonicalEventLog PERSISTENCE AGENT: it
             // writes through to the canonical log AND tags each genuinely-new row
             // reconcile_cycle_id (the cycle lineage). Same canonical ISyncStore here.

@@ -1,6 +1,5 @@
 using AttendanceHub.Sync.Com;
 using AttendanceHub.Sync.Domain;
-using AttendanceHub.Sync.Queue;
 using AttendanceHub.Sync.Reconciliation;
 using AttendanceHub.Sync.Workers;
 using Microsoft.Data.Sqlite;

@@ -80,9 +80,9 @@ public sealed class Phase2TestHarness
         var confirmed = second.Records.Where(r => rtPinsTimes.Contains((r.PersonnelCode, NormalizedReadResult.PunchTime(r)))).ToList();
 
         var result = new CoexistenceResult(
-            DeviceId: _deviceId, Generation: _session.Generation, OwnerThreadId: _session.Info.OwnerThreadId, ApartmentState: _session.Info.ApartmentState,
-            StartedUtc: started, EndedUtc: DateTimeOffset.UtcNow, ReadMs: (long)read.Duration.TotalMilliseconds, ReadStatus: read.Status, ReadRecords: read.RecordsRead,
-            RealtimeDuringRead: rtAfterRead.Length - rtAtStart, RealtimeTotal: rtAfterRead.Length, RealtimeSamples: rtAfterRead,
+            DeviceId: _deviceId, SessionGeneration: _session.Generation, OwnerThreadId: _session.Info.OwnerThreadId, Apartment: _session.Info.ApartmentState,
+            StartedAt: started, CompletedAt: DateTimeOffset.UtcNow, ReadMs: (long)read.Duration.TotalMilliseconds, ReadStatus: read.Status, ReadRecords: read.RecordsRead,
+            RealtimeDuringRead: rtAfterRead.Length - rtAtStart, RealtimeTotal: rtAfterRead.Length, RealtimeEvents: rtAfterRead,
             SecondReadRecords: second.Records.Count, PunchesConfirmedInSecondRead: confirmed.Count,
             DuplicateRealtime: rtAfterRead.GroupBy(e => (e.PersonnelCode, Punch: NormalizedReadResult.PunchTime(e))).Count(g => g.Count() > 1),
             Errors: errors);
@@ -112,8 +112,8 @@ public sealed class Phase2TestHarness
             {
                 var sample = await _probe.ReadNormalizedAsync(AttendanceReadMode.Auto, DateTimeOffset.UtcNow.Add(-lookback), DateTimeOffset.UtcNow.AddMinutes(2), maxRecords, ct).ConfigureAwait(false);
                 samples.Add(sample);
-                // DataUnchanged counts as a healthy read, not an error.
-                if (sample.Status is not (AttendanceReadStatus.Success or AttendanceReadStatus.DataUnchanged)) errors.Add($"read[{i}]={sample.Status}:{sample.ErrorDescription}");
+                // TrueEmpty counts as a healthy read, not an error.
+                if (sample.Status is not (AttendanceReadStatus.Success or AttendanceReadStatus.TrueEmpty)) errors.Add($"read[{i}]={sample.Status}:{sample.ErrorDescription}");
                 if (i == 0) await Task.Delay(2000, ct).ConfigureAwait(false); // spacing after the first read
             }
             catch (Exception ex) { errors.Add($"read[{i}] exception {ex.GetType().Name}: {ex.Message}"); }

@@ -8,7 +8,7 @@ public static class RecordOutcomeExtensions
 {
     /// <summary>True when the record persisted OR was an acceptable duplicate (terminal success).</summary>
     public static bool IsTerminalSuccess(this RecordOutcome o) =>
-        o is RecordOutcome.Accepted or RecordOutcome.Duplicate;
+        o is RecordOutcome.AcceptedNew or RecordOutcome.AlreadyExists;
 
     /// <summary>True when the device's next retry should try again.</summary>
     public static bool IsRetryable(this RecordOutcome o) =>
@@ -44,10 +44,10 @@ public sealed record BatchAck(
     /// </summary>
     public IEnumerable<RecordAck> Retries => Records.Where(r => r.Outcome.IsRetryable());
     /// <summary>
-    /// Only ValidationError and AuthError are permanent; any other outcome appears in none of the
+    /// Only RejectedInvalid and RejectedPermanent are permanent; any other outcome appears in none of the
     /// three sets, so the three counts can sum to less than Records.Count.
     /// </summary>
-    public IEnumerable<RecordAck> Permanent => Records.Where(r => r.Outcome is RecordOutcome.ValidationError or RecordOutcome.AuthError);
+    public IEnumerable<RecordAck> Permanent => Records.Where(r => r.Outcome is RecordOutcome.RejectedInvalid or RecordOutcome.RejectedPermanent);
 }
 
 /// <summary>

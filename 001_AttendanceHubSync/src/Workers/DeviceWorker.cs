@@ -483,7 +483,7 @@ public sealed class DeviceWorker : IAsyncDisposable
                 {
                     result = await _read.ReadAttendanceAsync(
                         new AttendanceReadRequest(start, end, mode, _config.Read.MaxRecordsPerRead,
-                            DrainOverflowToEmpty: true, UseTimeWindow: tryWindow),
+                            AllowFallback: true, TryTimeWindow: tryWindow),
                         ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -512,9 +512,9 @@ public sealed class DeviceWorker : IAsyncDisposable
 
                 sw.Stop();
                 var endUtc = DateTimeOffset.UtcNow;
-                // NoData is treated as success, so an empty log clears the failure streak just as
+                // TrueEmpty is treated as success, so an empty log clears the failure streak just as
                 // records do.
-                if (result.Status is AttendanceReadStatus.Success or AttendanceReadStatus.NoData)
+                if (result.Status is AttendanceReadStatus.Success or AttendanceReadStatus.TrueEmpty)
                 {
                     // Recovery must be observable and always clears the
                     // failure streak.
@@ -949,7 +949,7 @@ public sealed class DeviceWorker : IAsyncDisposable
             var to = DateTimeOffset.UtcNow.AddMinutes(2);
             var r = await _read.ReadAttendanceAsync(
                 new AttendanceReadRequest(from, to, mode, _config.Read.MaxRecordsPerRead,
-                    DrainOverflowToEmpty: true, UseTimeWindow: false),
+                    AllowFallback: true, TryTimeWindow: false),
                 ct).ConfigureAwait(false);
             _log.LogInformation("WORKER_READ device={Device} status={Status} api={Api} drain={Drain} count={Count} ms={Ms} err={Err}",
                 WorkerId, r.Status, r.ApiUsed, r.DrainApiUsed, r.Records.Count, r.ElapsedMs, r.Error);
