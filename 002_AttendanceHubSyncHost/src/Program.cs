@@ -172,8 +172,9 @@ public static class Program
             IHostApplicationLifetime lifetime = host.Services.GetRequiredService<IHostApplicationLifetime>();
             // Under the SCM there is no console to cancel from, so this registration is the only
             // route from a service stop to cts; without it the loops below would keep running
-            // after the stop signal.
-            lifetime.ApplicationStopping.Register(() =>
+            // after the stop signal. It is disposed before cts, so the host's own stop in finally
+            // never cancels a disposed source.
+            using var stopRegistration = lifetime.ApplicationStopping.Register(() =>
             {
                 log.LogInformation("HOST_STOP_SIGNAL source=SCM");
                 cts.Cancel();

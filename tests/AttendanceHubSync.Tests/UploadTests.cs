@@ -18,29 +18,6 @@ public sealed class UploadTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _store.DisposeAsync();
 
-    /// <summary>Answers like the central API: one result per record by index, decided by the test.</summary>
-    private sealed class ApiHandler(Func<JsonArray, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public List<(string? Auth, JsonObject Body)> Requests { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var body = JsonNode.Parse(await request.Content!.ReadAsStringAsync(ct))!.AsObject();
-            Requests.Add((request.Headers.Authorization?.ToString(), body));
-            return answer(body["records"]!.AsArray());
-        }
-    }
-
-    private static HttpResponseMessage Results(JsonArray records, Func<JsonNode, string> status)
-    {
-        var results = new JsonArray(records.Select((r, i) => (JsonNode?)new JsonObject
-        {
-            ["index"] = i, ["status"] = status(r!), ["reason"] = status(r!) == "rejected" ? "bad pin" : "", ["receipt_id"] = "r" + i,
-        }).ToArray());
-        var body = new JsonObject { ["batch_id"] = "b", ["received_at"] = DateTimeOffset.Now.ToString("o"), ["results"] = results };
-        return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
-    }
-
     private async Task StorePunchesAsync(string device, params string[] pins)
     {
         var now = TestDevices.Now;
@@ -56,7 +33,7 @@ public sealed class UploadTests : IAsyncLifetime
     public async Task A_batch_ends_sent_for_accepted_and_duplicate_records_and_permanent_failure_for_a_rejected_one()
     {
         await StorePunchesAsync("dev", "accepted", "duplicate", "rejected");
-        var handler = new ApiHandler(records => Results(records, r => r["personnel_code"]!.GetValue<string>()));
+        var handler = new ApiHandler(records => ApiHandler.Results(records, r => r["personnel_code"]!.GetValue<string>()));
 
         var cycle = await Worker(handler).RunOnceAsync(["dev"], 100);
 
@@ -87,5 +64,28 @@ public sealed class UploadTests : IAsyncLifetime
         Assert.Equal(1, (await _store.GetUploadStatsAsync("down")).Retry);
         Assert.Equal(1, invalid.TotalDlq);
         Assert.Equal(1, (await _store.GetUploadStatsAsync("invalid")).Dlq);
+    }
+}
+
+/// <summary>Answers like the central API: one result per record by index, decided by the test.</summary>
+internal sealed class ApiHandler(Func<JsonArray, HttpResponseMessage> answer) : HttpMessageHandler
+{
+    public List<(string? Auth, JsonObject Body)> Requests { get; } = [];
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        var body = JsonNode.Parse(await request.Content!.ReadAsStringAsync(ct))!.AsObject();
+        Requests.Add((request.Headers.Authorization?.ToString(), body));
+        return answer(body["records"]!.AsArray());
+    }
+
+    public static HttpResponseMessage Results(JsonArray records, Func<JsonNode, string> status)
+    {
+        var results = new JsonArray(records.Select((r, i) => (JsonNode?)new JsonObject
+        {
+            ["index"] = i, ["status"] = status(r!), ["reason"] = status(r!) == "rejected" ? "bad pin" : "", ["receipt_id"] = "r" + i,
+        }).ToArray());
+        var body = new JsonObject { ["batch_id"] = "b", ["received_at"] = DateTimeOffset.Now.ToString("o"), ["results"] = results };
+        return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
     }
 }

@@ -52,7 +52,8 @@ public sealed class HttpUploadApiClient : IUploadApiClient
             var text = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
             var result = Classify(response.StatusCode, text, batchId, records);
             _log.LogInformation("UPLOAD_HTTP batch={Batch} records={N} status={Status} transportOk={Ok} class={Class} ms={Ms}",
-                batchId, records.Count, (int)response.StatusCode, result.TransportOk, result.FailureClass, sw.ElapsedMilliseconds);
+                batchId, records.Count, (int)response.StatusCode, result.TransportOk,
+                result.TransportOk ? "None" : result.FailureClass, sw.ElapsedMilliseconds);
             return result;
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException && !cancellationToken.IsCancellationRequested)
