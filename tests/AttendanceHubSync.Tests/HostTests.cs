@@ -56,7 +56,7 @@ public sealed class HostTests : IAsyncLifetime
 
     private static Phase1DeviceConfig Config(int port, string id = "dev") => new(
         new DeviceEndpoint(id, id, "127.0.0.1", port, 1, 0), new SdkConfig(5, ""), new SessionConfig(30000, 10000),
-        new RealtimeConfig(1, 64), new ReadConfig("Auto", 60, 100, TryTimeWindow: false),
+        new RealtimeConfig(1, 64), new ReadConfig("Auto", 10, 100, TryTimeWindow: false),
         new SupervisorConfig(500, 1000, 500));
 
     [Fact]
@@ -102,7 +102,8 @@ public sealed class HostTests : IAsyncLifetime
         {
             await hub.ApplyAsync([config.Device]);
             Assert.True(await TestDevices.WaitUntilAsync(() => _store.ListPunchesAsync("dev").Result.Count == 1));
-            File.AppendAllLines(path, [TestDevices.Punch("200", now)]);
+            // Older than the read lookback, so only the live path can store it.
+            File.AppendAllLines(path, [TestDevices.Punch("200", now.AddMinutes(-30))]);
             Assert.True(await TestDevices.WaitUntilAsync(() => _store.ListPunchesAsync("dev").Result.Count == 2));
         }
         var handler = new ApiHandler(records => ApiHandler.Results(records, _ => "accepted"));
@@ -112,7 +113,7 @@ public sealed class HostTests : IAsyncLifetime
         var cycle = await upload.RunOnceAsync("dev", 100);
 
         var punches = await _store.ListPunchesAsync("dev");
-        Assert.Equal(new[] { ("200", PunchSource.Realtime), ("100", PunchSource.Reconciliation) },
+        Assert.Equal(new[] { ("100", PunchSource.Reconciliation), ("200", PunchSource.Realtime) },
             punches.Select(p => (p.Identity.PersonnelCode, p.Source)));
         Assert.Equal(2, cycle.TotalSuccess);
         Assert.Equal(2, (await _store.GetUploadStatsAsync("dev")).Sent);
