@@ -46,6 +46,7 @@ internal sealed class ComOwnerThread : IAsyncDisposable
     public void Start()
     {
         _thread = new Thread(Loop) { IsBackground = true, Name = "com-owner:" + _name };
+        if (OperatingSystem.IsWindows()) _thread.SetApartmentState(System.Threading.ApartmentState.STA);
         _thread.Start();
         _started.Wait();
     }
