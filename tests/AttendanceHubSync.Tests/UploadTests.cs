@@ -1,9 +1,11 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using AttendanceHub.Sync.Domain;
 using AttendanceHub.Sync.Persistence.Sqlite;
 using AttendanceHub.Sync.Upload;
+using Microsoft.Data.Sqlite;
 
 namespace AttendanceHub.Sync.Tests;
 
@@ -28,6 +30,19 @@ public sealed class UploadTests : IAsyncLifetime
     private UploadWorker Worker(ApiHandler handler) => new(_store, new HttpUploadApiClient(new HttpClient(handler),
         new UploadClientOptions { ApiToken = "t0k", DeviceIdMap = new Dictionary<string, string> { ["dev"] = "SN1" } }),
         RetryPolicy.Default);
+
+    private List<DateTimeOffset> NextRetryTimes(string device)
+    {
+        using var connection = new SqliteConnection($"Data Source={_dbPath};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT next_retry_at FROM punches WHERE device_id = $device;";
+        command.Parameters.AddWithValue("$device", device);
+        using var reader = command.ExecuteReader();
+        var times = new List<DateTimeOffset>();
+        while (reader.Read()) times.Add(DateTimeOffset.Parse(reader.GetString(0), CultureInfo.InvariantCulture));
+        return times;
+    }
 
     [Fact]
     public async Task A_batch_ends_sent_for_accepted_and_duplicate_records_and_permanent_failure_for_a_rejected_one()
@@ -54,12 +69,20 @@ public sealed class UploadTests : IAsyncLifetime
         await StorePunchesAsync("down", "1");
         await StorePunchesAsync("invalid", "1");
 
-        var unauthorized = await Worker(new ApiHandler(_ => new HttpResponseMessage(HttpStatusCode.Unauthorized))).RunOnceAsync(["auth"], 100);
+        var answeredAt = DateTimeOffset.MinValue;
+        var unauthorized = await Worker(new ApiHandler(_ =>
+        {
+            Thread.Sleep(1000);
+            answeredAt = DateTimeOffset.UtcNow;
+            return new HttpResponseMessage(HttpStatusCode.Unauthorized);
+        })).RunOnceAsync(["auth"], 100);
         var unreachable = await Worker(new ApiHandler(_ => throw new HttpRequestException("connection refused"))).RunOnceAsync(["down"], 100);
         var invalid = await Worker(new ApiHandler(_ => new HttpResponseMessage(HttpStatusCode.UnprocessableEntity))).RunOnceAsync(["invalid"], 100);
 
         Assert.Equal(2, unauthorized.TotalRetry);
         Assert.Equal(2, (await _store.GetUploadStatsAsync("auth")).Retry);
+        // The backoff runs from the answer, not the claim: ComputeDelay(1) without jitter is BaseDelay.
+        Assert.All(NextRetryTimes("auth"), next => Assert.True(next >= answeredAt + RetryPolicy.Default.BaseDelay, $"{next:o} {answeredAt:o}"));
         Assert.Equal(1, unreachable.TotalRetry);
         Assert.Equal(1, (await _store.GetUploadStatsAsync("down")).Retry);
         Assert.Equal(1, invalid.TotalDlq);

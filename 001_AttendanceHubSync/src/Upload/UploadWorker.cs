@@ -44,6 +44,8 @@ public sealed class UploadWorker
         var batchId = Guid.NewGuid().ToString("N");
         var sw = Stopwatch.StartNew();
         var http = await _client.UploadBatchAsync(batchId, records, ct).ConfigureAwait(false);
+        // Outcomes are timed from the answer, so a slow batch still waits its full backoff.
+        now = DateTimeOffset.UtcNow;
         int success = 0, retry = 0, dlq = 0;
         var lastError = http.Error;
         foreach (var record in records)
