@@ -100,7 +100,8 @@ public sealed class CZKEMClass
         {
             enrollNumber = "";
             verifyMode = inOutMode = year = month = day = hour = minute = second = 0;
-            if (!TryLoad(out _) || !_buffer.TryDequeue(out var p)) return Done(false);
+            // Only reachability is checked here; the read call already loaded the buffer being drained.
+            if (_path is null || !File.Exists(_path) || !_buffer.TryDequeue(out var p)) return Done(false);
             (enrollNumber, verifyMode, inOutMode, workCode) = (p.Pin, p.VerifyMode, p.InOutMode, p.WorkCode);
             (year, month, day, hour, minute, second) = (p.Time.Year, p.Time.Month, p.Time.Day, p.Time.Hour, p.Time.Minute, p.Time.Second);
             return Done(true);
