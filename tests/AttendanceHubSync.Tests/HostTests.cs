@@ -98,9 +98,10 @@ public sealed class HostTests : IAsyncLifetime
         var now = TestDevices.Now;
         var (port, path) = TestDevices.Create("serial=SN-H", TestDevices.Punch("100", now.AddMinutes(-5)));
         var config = Config(port);
-        await using (var hub = new SyncHub(config, NullLoggerFactory.Instance, _store))
+        var log = new ListLogger();
+        await using (var hub = new SyncHub(config, log, _store))
         {
-            await hub.ApplyAsync([config.Device]);
+            await hub.ApplyAsync([config.Device with { CommKey = 918273 }]);
             Assert.True(await TestDevices.WaitUntilAsync(() => _store.ListPunchesAsync("dev").Result.Count == 1));
             // Older than the read lookback, so only the live path can store it.
             File.AppendAllLines(path, [TestDevices.Punch("200", now.AddMinutes(-30))]);
@@ -117,6 +118,8 @@ public sealed class HostTests : IAsyncLifetime
             punches.Select(p => (p.Identity.PersonnelCode, p.Source)));
         Assert.Equal(2, cycle.TotalSuccess);
         Assert.Equal(2, (await _store.GetUploadStatsAsync("dev")).Sent);
+        Assert.Contains(log.Lines, l => l.StartsWith("DEVICE_SUPERVISOR_STARTED device=dev"));
+        Assert.DoesNotContain(log.Lines, l => l.Contains("918273"));
     }
 
     [Fact]

@@ -2,8 +2,11 @@ using Microsoft.Extensions.Logging;
 
 namespace AttendanceHub.Sync.Tests;
 
-/// <summary>Keeps every formatted log line, for tests of what a component reports.</summary>
-internal sealed class ListLogger : ILogger
+/// <summary>
+/// Keeps every formatted log line, for tests of what a component reports; as a factory it hands
+/// itself out for every category.
+/// </summary>
+internal sealed class ListLogger : ILogger, ILoggerFactory
 {
     private readonly List<string> _lines = [];
 
@@ -18,4 +21,10 @@ internal sealed class ListLogger : ILogger
     {
         lock (_lines) _lines.Add(formatter(state, exception));
     }
+
+    public ILogger CreateLogger(string categoryName) => this;
+
+    public void AddProvider(ILoggerProvider provider) { }
+
+    public void Dispose() { }
 }

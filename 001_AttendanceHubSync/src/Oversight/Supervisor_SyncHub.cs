@@ -270,14 +270,15 @@ public sealed class SyncHub : IAsyncDisposable
                     var sup = new Supervisor(cfg, _loggerFactory, _store,
                         persistenceFutureTolerance: _futureTolerance, ingestRetention: _ingestRetention);
                     // The supervisor is stored only after a successful start; if StartAsync
-                    // throws, the ID stays absent, the list is abandoned mid-way and removals are
-                    // not applied.
-                    await sup.StartAsync(cancellationToken).ConfigureAwait(false);
+                    // throws, it is disposed with whatever chain it built, the ID stays absent,
+                    // the list is abandoned mid-way and removals are not applied.
+                    try { await sup.StartAsync(cancellationToken).ConfigureAwait(false); }
+                    catch { await sup.DisposeAsync().ConfigureAwait(false); throw; }
                     _supervisors[device.DeviceId] = sup;
                     added++;
                     _log.LogInformation(
-                        "DEVICE_SUPERVISOR_STARTED device={Device} ip={Ip}:{Port} machineNumber={Mn} commKey={Ck} total={T}",
-                        device.DeviceId, device.Ip, device.Port, device.MachineNumber, device.CommKey, _supervisors.Count);
+                        "DEVICE_SUPERVISOR_STARTED device={Device} ip={Ip}:{Port} machineNumber={Mn} total={T}",
+                        device.DeviceId, device.Ip, device.Port, device.MachineNumber, _supervisors.Count);
                 }
             }
 
