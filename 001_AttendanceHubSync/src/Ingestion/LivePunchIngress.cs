@@ -48,13 +48,14 @@ public sealed class LivePunchIngress : IAsyncDisposable
         _ingestRetention = ingestRetention ?? RetentionPolicy.PunchRetention;
         _log = log ?? NullLogger.Instance;
         // DropOldest keeps the writer from blocking the COM thread when the channel is full; the
-        // oldest queued punch is discarded to make room.
+        // oldest queued punch is discarded to make room and counted as rejected, so FlushAsync's
+        // counters still balance.
         _channel = Channel.CreateBounded<NormalizedPunch>(new BoundedChannelOptions(capacity)
         {
             SingleReader = true,
             SingleWriter = false,
             FullMode = BoundedChannelFullMode.DropOldest
-        });
+        }, _ => Interlocked.Increment(ref _rejected));
         // The pump starts in the constructor and is the only reader, which matches SingleReader =
         // true.
         _pump = Task.Run(PumpAsync);
@@ -79,8 +80,8 @@ public sealed class LivePunchIngress : IAsyncDisposable
                 raw with { Generation = sessionGeneration }, _deviceId, PunchSource.Realtime,
                 DateTimeOffset.UtcNow, _futureTolerance, _ingestRetention);
 
-            // Received is counted before the write, so a punch dropped by DropOldest is counted as
-            // received but never reaches a persisted, duplicate, rejected or expired counter.
+            // Received is counted before the write; a punch later dropped by DropOldest is counted
+            // as rejected.
             Interlocked.Increment(ref _received);
 
             // With DropOldest, TryWrite normally succeeds even when the channel is full. It
@@ -107,7 +108,7 @@ public sealed class LivePunchIngress : IAsyncDisposable
                 while (reader.TryRead(out var punch))
                 {
                     // A per-item catch keeps one failed write from ending the pump; that punch is
-                    // logged and not counted in any outcome counter.
+                    // logged and counted as rejected.
                     try
                     {
                         var sw = Stopwatch.StartNew();
@@ -134,6 +135,7 @@ public sealed class LivePunchIngress : IAsyncDisposable
                     }
                     catch (Exception ex)
                     {
+                        Interlocked.Increment(ref _rejected);
                         _log.LogError(ex, "LIVE_INGRESS_PERSIST_FAILURE device={Device}", _deviceId);
                     }
                 }
@@ -169,17 +171,18 @@ public sealed class LivePunchIngress : IAsyncDisposable
         // The writer is completed first so late COM callbacks fail TryWrite instead of queuing
         // work that will not be written.
         _channel.Writer.TryComplete();
-        await _cts.CancelAsync().ConfigureAwait(false);
         try
         {
-            // The pump is given at most five seconds to stop. Timeout and pump faults are
-            // swallowed so dispose always reaches the token disposal.
+            // The pump drains what is already queued and stops on its own once the completed
+            // channel is empty; it is given at most five seconds. Timeout and pump faults are
+            // swallowed so dispose always reaches the cancel and the token disposal.
             await _pump.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
         }
         catch
         {
         }
 
+        await _cts.CancelAsync().ConfigureAwait(false);
         _cts.Dispose();
     }
 }
