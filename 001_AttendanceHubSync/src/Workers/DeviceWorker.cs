@@ -101,6 +101,11 @@ public sealed class DeviceWorker : IAsyncDisposable
 
     private long _readSessionEvents;
     private DateTimeOffset? _lastReadSessionEventAt;
+    /// <summary>
+    /// Set by the LIVE callback beside Health, so a loop write of Health that races the callback
+    /// cannot lose the last live event time: the health tick and the staleness alarm read it here.
+    /// </summary>
+    private DateTimeOffset? _lastLiveEventAt;
     private void OnRealtime(RawAttendanceEvent evt)
     {
         // LIVE-session callback.
@@ -112,7 +117,7 @@ public sealed class DeviceWorker : IAsyncDisposable
         // Only reachable when READ owns a session of its own.
         Interlocked.Increment(ref _readSessionEvents);
         // Written without a lock from the READ owner thread; HandleRealtime copies it into Health
-        // right after, and the health tick also falls back to it.
+        // right after, and the health tick copies it again.
         _lastReadSessionEventAt = DateTimeOffset.UtcNow;
         HandleRealtime(evt, _read, "READ");
     }
@@ -132,7 +137,7 @@ public sealed class DeviceWorker : IAsyncDisposable
                 return;
             }
             if (channel == "LIVE")
-                Health = Health with { LastLiveEventAt = DateTimeOffset.UtcNow };
+                Health = Health with { LastLiveEventAt = _lastLiveEventAt = DateTimeOffset.UtcNow };
             else
                 Health = Health with { LastReadSessionEventAt = _lastReadSessionEventAt };
             _log.LogInformation("RT device={Device} channel={Ch} gen={Gen} pin={Pin} state={State} verify={Verify} time={Y}-{Mo:00}-{D:00} {H:00}:{Mi:00}:{S:00} src={Src}",
@@ -800,7 +805,8 @@ public sealed class DeviceWorker : IAsyncDisposable
             Connected = _live.IsConnected && _read.IsConnected,
             State = DeriveState(),
             ReadSessionEvents = Interlocked.Read(ref _readSessionEvents),
-            LastReadSessionEventAt = Health.LastReadSessionEventAt ?? _lastReadSessionEventAt,
+            LastLiveEventAt = _lastLiveEventAt,
+            LastReadSessionEventAt = _lastReadSessionEventAt,
             LivePingFailures = _livePingFailures,
             ReadPingFailures = _readPingFailures,
             WindowedReads = _windowState.ToString(),
@@ -919,7 +925,7 @@ public sealed class DeviceWorker : IAsyncDisposable
         if (!_live.IsConnected || _lastReadInsertAt is null ||
             now - _lastReadInsertAt.Value > TimeSpan.FromMinutes(5)) return;
         // With no LIVE event yet, idle time is counted from worker start.
-        var idleSince = Health.LastLiveEventAt ?? _startedAt;
+        var idleSince = _lastLiveEventAt ?? _startedAt;
         if (now - idleSince < TimeSpan.FromMinutes(Math.Max(1, _config.Supervisor.LiveStaleMinutes))) return;
         // Counted and logged at most once per 5 minutes.
         if (now - (_lastLiveStaleLogAt ?? DateTimeOffset.MinValue) < TimeSpan.FromMinutes(5))
@@ -927,7 +933,7 @@ public sealed class DeviceWorker : IAsyncDisposable
         _liveStaleOccurrences++;
         _lastLiveStaleLogAt = now;
         _log.LogError("LIVE_STALE_ALARM device={Device} connected=True since={Since} lastLiveEvent={LE} readInsertedAt={RI} readSessionEvents={REV} occurrences={N} — LIVE reports healthy while READ observes new punches",
-            WorkerId, idleSince, Health.LastLiveEventAt, _lastReadInsertAt, Interlocked.Read(ref _readSessionEvents), _liveStaleOccurrences);
+            WorkerId, idleSince, _lastLiveEventAt, _lastReadInsertAt, Interlocked.Read(ref _readSessionEvents), _liveStaleOccurrences);
     }
 
 
