@@ -118,27 +118,34 @@ public sealed class RotatingFileWriter : TextWriter
         // Fecha o atual antes de mover os arquivos abaixo (Windows nao move arquivo aberto).
         _writer.Dispose();
 
-        // Desloca para baixo: .keep → descarta, .keep-1 → .keep, ..., log.txt → .1.
-        for (int n = _keep - 1; n >= 1; n--)
-        {
-            // Walks from the highest index down so each move targets a slot already vacated; with
-            // keep=2 only .1 moves to .2.
-            var from = $"{_path}.{n}";
-            if (!File.Exists(from)) continue;
-            var to = $"{_path}.{n + 1}";
-            File.Delete(to);   // no-op caso nao exista
-            File.Move(from, to);
-        }
-
-        // With keep=1 the loop does not run and the old .1 is simply replaced.
         var current = _path + ".1";
-        File.Delete(current);
-        File.Move(_path, current);
+        try
+        {
+            // Desloca para baixo: .keep → descarta, .keep-1 → .keep, ..., log.txt → .1.
+            for (int n = _keep - 1; n >= 1; n--)
+            {
+                // Walks from the highest index down so each move targets a slot already vacated; with
+                // keep=2 only .1 moves to .2.
+                var from = $"{_path}.{n}";
+                if (!File.Exists(from)) continue;
+                var to = $"{_path}.{n + 1}";
+                File.Delete(to);   // no-op caso nao exista
+                File.Move(from, to);
+            }
 
-        _writer = CreateWriter();
-        // Resets before writing the marker line, so that line's bytes are not counted toward the
-        // new file.
-        _writtenBytes = 0;
+            // With keep=1 the loop does not run and the old .1 is simply replaced.
+            File.Delete(current);
+            File.Move(_path, current);
+        }
+        finally
+        {
+            // Reopened even when a move fails (the file held by another process), so only this
+            // write sees the failure and later writes append to the unrotated file.
+            _writer = CreateWriter();
+            // Resets before writing the marker line, so that line's bytes are not counted toward the
+            // new file.
+            _writtenBytes = 0;
+        }
         _writer.WriteLine(
             $"{DateTimeOffset.UtcNow:o} LOG_ROTATED previous={current} maxBytes={_maxBytes} keep={_keep}");
     }

@@ -236,6 +236,16 @@ public sealed class HostTests : IAsyncLifetime
         Assert.Contains(new string('d', 10), File.ReadAllText(path + ".1"));
         Assert.Contains(new string('c', 10), File.ReadAllText(path + ".2"));
         Assert.Contains("LOG_ROTATED", File.ReadAllText(path));
+
+        // A rotation whose move fails (a directory stands at .1) fails that write alone.
+        var held = Path.Combine(Path.GetTempPath(), $"ahs-log-{Guid.NewGuid():N}.log");
+        Directory.CreateDirectory(held + ".1");
+        using (var writer = new RotatingFileWriter(held, 64 * 1024, keep: 1))
+        {
+            Assert.Throws<UnauthorizedAccessException>(() => writer.Write(new string('a', 70 * 1024)));
+            writer.Write("after");
+        }
+        Assert.EndsWith("after", File.ReadAllText(held));
     }
 
     [Fact]
