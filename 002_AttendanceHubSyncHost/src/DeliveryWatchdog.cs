@@ -186,14 +186,14 @@ public sealed class DeliveryWatchdog : IAsyncDisposable
         w.LastOwed = owed;
     }
 
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         // The watchdog holds no resources; this exists so the host disposes it deterministically on shutdown.
+        // The poll loop, stopped by the token given to Start, is awaited first so the final state is
+        // not read while a sample is still writing _watches; after five seconds this throws.
+        if (_loop is not null) await _loop.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
         _log.LogInformation("DELIVERY_WATCHDOG_FINAL_STATE {State}",
             string.Join(" ", _watches.Select(kv => $"{kv.Key}:owed={kv.Value.LastOwed},streak={kv.Value.GrowthStreak},alarmed={kv.Value.Alarmed}")));
-        // Runs on the disposing thread; the loop may still be writing _watches if it has not
-        // stopped yet.
-        return ValueTask.CompletedTask;
     }
 
     private sealed class Watch
