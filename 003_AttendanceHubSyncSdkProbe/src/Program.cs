@@ -38,8 +38,8 @@ public static class Program
             var ip = args[Array.IndexOf(args, "--connect") + 1];
             var port = 4370;
             var pidx = Array.IndexOf(args, "--port");
-            // A bad "--port" value makes TryParse set port to 0 rather than keep 4370.
-            if (pidx >= 0 && pidx + 1 < args.Length) int.TryParse(args[pidx + 1], out port);
+            // A bad "--port" value keeps 4370.
+            if (pidx >= 0 && pidx + 1 < args.Length && int.TryParse(args[pidx + 1], out var parsed)) port = parsed;
 
             Console.WriteLine($"--- Live capability probe {ip}:{port} ---");
             var session = new ComSession("sdk-probe", ip, port, 1, 5, logger, true);
