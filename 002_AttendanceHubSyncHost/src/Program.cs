@@ -347,8 +347,8 @@ public static class Program
             while (!cts.IsCancellationRequested)
             {
                 // With redirected input (as under the service) there is no operator to read from,
-                // so the loop only waits for cancellation; a null line from ReadLine likewise ends
-                // the loop.
+                // so the loop only waits for cancellation; a null line from ReadLine (end of input)
+                // cancels like quit, so the loops below stop instead of running out their timeouts.
                 if (Console.IsInputRedirected)
                 {
                     try { await Task.Delay(1000, cts.Token); }
@@ -358,7 +358,7 @@ public static class Program
 
                 Console.Write("phase1> ");
                 string? line = Console.ReadLine();
-                if (line is null) break;
+                if (line is null) { cts.Cancel(); break; }
 
                 string cmd = line.Trim().ToLowerInvariant();
                 // The command is trimmed and lower-cased, so " STATUS " works; a blank line is
