@@ -53,8 +53,8 @@ public static class Program
                     // Events are registered before the capability and health probes, so those run
                     // against a session that is already receiving events.
                     await session.RegEventAsync(1, default);
-                    Console.WriteLine(JsonSerializer_Dump(await session.ProbeCapabilityAsync(default)));
-                    Console.WriteLine(JsonSerializer_Dump(await session.GetFunctionalHealthAsync(default)));
+                    Console.WriteLine(DumpJson(await session.ProbeCapabilityAsync(default)));
+                    Console.WriteLine(DumpJson(await session.GetFunctionalHealthAsync(default)));
 
                     // The window runs one hour back to two minutes ahead, so punches stamped
                     // slightly after local now by clock skew are still included.
@@ -172,5 +172,5 @@ public static class Program
         }
     }
 
-    static string JsonSerializer_Dump(object o) => System.Text.Json.JsonSerializer.Serialize(o, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+    static string DumpJson(object o) => System.Text.Json.JsonSerializer.Serialize(o, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
 }

@@ -109,7 +109,7 @@ public static class ConfigValidator
     }
 
     /// <summary>Complains about key names that match no known key in this section, with a "did you mean" when one is close.</summary>
-    private static void CheckUnknownKeys(JsonElement section, HashSet<string> known, string prefix, List<ConfigFinding> out_findings)
+    private static void CheckUnknownKeys(JsonElement section, HashSet<string> known, string prefix, List<ConfigFinding> findings)
     {
         foreach (var property in section.EnumerateObject())
         {
@@ -121,7 +121,7 @@ public static class ConfigValidator
                 // Null when nothing is close enough, in which case the message carries no
                 // suggestion.
                 var nearest = NearestKnown(property.Name, known);
-                out_findings.Add(new ConfigFinding(true, "KEY_UNKNOWN",
+                findings.Add(new ConfigFinding(true, "KEY_UNKNOWN",
                     prefix + property.Name + " is not a recognised key and will be IGNORED silently."
                         + (nearest == null ? "" : " Did you mean \"" + nearest + "\"?")));
             }

@@ -89,7 +89,7 @@ internal static class SqliteSchema
     /// SQLite ALTER TABLE adds one column per statement, so each new column is its own entry. These
     /// are not idempotent, so version 2 must run only once.
     /// </summary>
-    public const string AlterPunchesUploadV2 = "ALTER TABLE punches ADD COLUMN next_retry_at TEXT NULL;";
+    public const string AlterPunchesNextRetryAt = "ALTER TABLE punches ADD COLUMN next_retry_at TEXT NULL;";
     public const string AlterPunchesLastAttemptAt = "ALTER TABLE punches ADD COLUMN last_attempt_at TEXT NULL;";
     public const string AlterPunchesLastError = "ALTER TABLE punches ADD COLUMN last_error_code TEXT NULL;";
     public const string AlterPunchesLease = "ALTER TABLE punches ADD COLUMN sending_lease_until TEXT NULL;";
@@ -139,7 +139,7 @@ internal static class SqliteSchema
         ]),
         (2, "upload_outbox_v2",
         [
-            AlterPunchesUploadV2,
+            AlterPunchesNextRetryAt,
             AlterPunchesLastAttemptAt,
             AlterPunchesLastError,
             AlterPunchesLease,
