@@ -23,7 +23,7 @@ public static class EffectivePlan
         DevicesConfig? devicesCfg,
         IReadOnlyList<string> activeDevices,
         UploadConfig? uploadCfg,
-        AttendanceHub.Sync.Configuration.HeartbeatConfig? heartbeatCfg,
+        HeartbeatConfig? heartbeatCfg,
         ReadConfig read,
         SupervisorConfig supervisor,
         SdkConfig sdk,
@@ -77,7 +77,7 @@ public static class EffectivePlan
             "EFFECTIVE_PLAN_WATCHDOG pollMs={P} stallThresholdSamples={T} stallAfterSec={S} predicate=growth_not_occupancy — raises UPLOAD_STALL if the backlog climbs and nothing drains it",
             (int)DeliveryWatchdog.PollInterval.TotalMilliseconds,
             DeliveryWatchdog.StallThreshold,
-            (int)(TimeSpan.FromSeconds(DeliveryWatchdog.PollInterval.TotalSeconds * DeliveryWatchdog.StallThreshold).TotalSeconds));
+            (int)(DeliveryWatchdog.PollInterval.TotalSeconds * DeliveryWatchdog.StallThreshold));
 
         // A present but disabled heartbeat config gets the same warning as a missing one.
         if (heartbeatCfg is not null && heartbeatCfg.Enabled)

@@ -195,7 +195,7 @@ public static class Program
                 {
                     deviceRegistryHttp = new HttpClient
                     {
-                        BaseAddress = new Uri(devicesCfgEarly.BaseAddress!),
+                        BaseAddress = new Uri(devicesCfgEarly.BaseAddress),
                         Timeout = TimeSpan.FromSeconds(Math.Max(5, devicesCfgEarly.RefreshSeconds / 2))
                     };
 
@@ -377,7 +377,7 @@ public static class Program
                             var h = worker.Health;
                             log.LogInformation(
                                 "STATUS device={Device} state={State} connected={C} reads={Rd} err={Err} gen={Gen}",
-                                h.DeviceInfoOk ? sup.WorkerId : sup.WorkerId,
+                                sup.WorkerId,
                                 h.State, h.Connected, h.ReadsCompleted, h.LastError, h.LiveGeneration);
                             log.LogInformation(
                                 "DUAL_STATUS device={Device} live={LC}/{LG}/pump={LP} lastLiveEvent={LE} readEv={REV} pingFail={PF} window={WS} lastFull={LFu} read={RC}/{RG}/pump={RP} lastReadOk={LS} lastCount={N} lastReadMs={Ms} consecFail={CF} liveStale={LSt}",

@@ -91,7 +91,7 @@ public static class Program
             }
             finally
             {
-                if (session is not null) await session.DisposeAsync();
+                await session.DisposeAsync();
             }
         }
 
@@ -172,5 +172,5 @@ public static class Program
         }
     }
 
-    static string DumpJson(object o) => System.Text.Json.JsonSerializer.Serialize(o, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+    static string DumpJson(object o) => JsonSerializer.Serialize(o, new JsonSerializerOptions { WriteIndented = true });
 }

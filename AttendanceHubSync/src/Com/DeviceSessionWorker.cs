@@ -78,35 +78,31 @@ public sealed class DeviceSessionWorker : IAsyncDisposable
     public async Task<T> InvokeAsync<T>(string api, Func<zkemkeeper.CZKEMClass, T> body,
         TimeSpan timeout, CancellationToken cancellationToken = default)
     {
-        var ownerOrNull = _owner;
-        if (ownerOrNull is null)
+        var owner = _owner;
+        if (owner is null)
             throw new ZkSdkException(api, "DeviceSessionWorker not started", null, 0,
                 _generation, 0, Environment.CurrentManagedThreadId);
-        var owner = ownerOrNull;
         var startUtc = DateTimeOffset.UtcNow;
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
             // The native last error is read inside the same owner-thread hop as the body, so no
             // other queued operation can overwrite it in between.
-            var result = await owner.InvokeAsync(() =>
+            var (v, execTid, nativeErr) = await owner.InvokeAsync(() =>
             {
                 // Fails if the delegate is running on any thread other than the owner.
                 owner.AssertOwnerThread(api);
                 // _rcw is read inside the delegate rather than captured outside, because a
                 // teardown queued earlier may already have cleared it.
-                var rcwOrNull = _rcw;
-                if (rcwOrNull is null)
+                var rcw = _rcw;
+                if (rcw is null)
                     throw new ZkSdkException(api, "CZKEMClass not created", null, 0,
                         _generation, owner.OwnerManagedThreadId, Environment.CurrentManagedThreadId);
-                var rcw = rcwOrNull;
                 var value = body(rcw);
                 var execTid = Environment.CurrentManagedThreadId;
                 var err = TryNativeErrorCore(rcw);
                 return (value, execTid, err);
             }, api, timeout, cancellationToken).ConfigureAwait(false);
-
-            var (v, execTid, nativeErr) = result;
             sw.Stop();
             _log.LogInformation(
                 "COM_OP device={Device} api={Api} generation={Gen} ownerTid={OwnerTid} " +

@@ -346,7 +346,7 @@ public static class ConfigValidator
         if (TryInt(heartbeat, "intervalSeconds", out var interval) && interval > 0 && interval >= 120)
         {
             f.Add(new ConfigFinding(true, "HEARTBEAT_INTERVAL_TOO_SLOW",
-                $"heartbeat.intervalSeconds={interval} is not below Laravel's {120}s "
+                $"heartbeat.intervalSeconds={interval} is not below Laravel's 120s "
                 + "online threshold (Device::isOnline reads last_seen_at within 120s). Every beat would be recorded and "
                 + "every device would still show offline — reporting that works and convinces nobody."));
         }

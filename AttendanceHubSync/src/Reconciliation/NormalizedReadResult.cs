@@ -30,24 +30,22 @@ public sealed record NormalizedReadResult(
     public static NormalizedReadResult From(
         string deviceId,
         int generation,
-        AttendanceHub.Sync.Domain.AttendanceReadRequest request,
+        AttendanceReadRequest request,
         AttendanceReadResult raw,
         DateTimeOffset startedAt,
         DateTimeOffset completedAt,
         bool isComplete)
     {
-        var drain = raw.DrainApiUsed;
-        var duration = completedAt - startedAt;
         return new NormalizedReadResult(
             DeviceId: deviceId,
             SessionGeneration: generation,
             ReadApi: raw.ApiUsed,
-            DrainApi: drain,
+            DrainApi: raw.DrainApiUsed,
             RequestedStart: request.Start,
             RequestedEnd: request.End,
             StartedAt: startedAt,
             CompletedAt: completedAt,
-            Duration: duration,
+            Duration: completedAt - startedAt,
             RecordsRead: raw.Records.Count,
             IsEmpty: raw.Status == AttendanceReadStatus.TrueEmpty || (raw.Status == AttendanceReadStatus.Success && raw.Records.Count == 0),
             IsComplete: isComplete && (raw.Status is AttendanceReadStatus.Success or AttendanceReadStatus.TrueEmpty),

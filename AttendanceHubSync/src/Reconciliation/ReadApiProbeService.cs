@@ -58,7 +58,7 @@ public sealed class ReadApiProbeService
 
         // A successful status alone is not enough: the API the session actually used must equal
         // the label or start with it, so a silent fallback to another method counts as unmatched.
-        var matched = IsSuccessStatus(result.Status)
+        var matched = statusOk
             && (result.ApiUsed == apiLabel || result.ApiUsed.StartsWith(apiLabel, StringComparison.Ordinal));
 
         var status = result.Status;
@@ -80,7 +80,7 @@ public sealed class ReadApiProbeService
             matched,
             result.LastError,
             result.Records.Count,
-            statusOk & matched,
+            statusOk && matched,
             coherence.Chronological,
             coherence.DuplicateKeys,
             coherence.FutureCount,

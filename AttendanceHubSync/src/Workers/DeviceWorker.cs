@@ -451,8 +451,8 @@ public sealed class DeviceWorker : IAsyncDisposable
                 // device time the window starts at the instant of 09:25.
                 var labelled = wm != DateTimeOffset.MinValue
                     ? wm - overlap
-                    : AttendanceHub.Sync.Domain.DeviceClock.Now() - lookback;
-                start = AttendanceHub.Sync.Domain.DeviceClock.ToInstant(labelled);
+                    : DeviceClock.Now() - lookback;
+                start = DeviceClock.ToInstant(labelled);
                 // Bound the window: no earlier than now - lookback and never in the future.
                 if (start < nowUtc - lookback) start = nowUtc - lookback;
                 if (start > nowUtc) start = nowUtc - lookback;            // incorrect watermark → safe restart
@@ -721,10 +721,10 @@ public sealed class DeviceWorker : IAsyncDisposable
         {
             // Records whose fields do not compose into a valid device time are left out of the
             // count rather than failing it.
-            if (!AttendanceHub.Sync.Domain.DeviceClock.TryComposeDeviceLabelled(
+            if (!DeviceClock.TryComposeDeviceLabelled(
                     r.Year, r.Month, r.Day, r.Hour, r.Minute, r.Second,
                     out var labelled)) continue;
-            var instant = AttendanceHub.Sync.Domain.DeviceClock.ToInstant(labelled);
+            var instant = DeviceClock.ToInstant(labelled);
             if (instant >= from && instant <= to) n++;
         }
         return n;
