@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 
 using AttendanceHub.Sync.Configuration;
+using AttendanceHub.Sync.Domain;
 using AttendanceHub.Sync.Workers;
 
 namespace AttendanceHub.Sync.Host;
@@ -66,10 +67,10 @@ public static class EffectivePlan
             read.FullReconcileMinutes, read.OverlapMinutes, read.LookbackMinutes,
             Math.Min(read.WindowedIntervalMs, supervisor.ReadIntervalMs));
 
-        // Retention days are written here as fixed values, not read from configuration.
+        // Retention days are the code's fixed retention values, not read from configuration.
         log.LogInformation(
             "EFFECTIVE_PLAN_RETENTION db={Db} punchRetentionDays={P} dlqRetentionDays={D} deliveriesAre_PRUNED_FROM_THE_LEDGER_ONLY — pruning never touches the API/MySQL copy",
-            dbPath, 90, 30);
+            dbPath, RetentionPolicy.PunchRetentionDays, (int)LedgerMaintenance.DlqRetention.TotalDays);
 
         // Poll seconds times the threshold: 30 × 10 prints stallAfterSec=300, the shortest time
         // before the first UPLOAD_STALL.
@@ -82,11 +83,10 @@ public static class EffectivePlan
         // A present but disabled heartbeat config gets the same warning as a missing one.
         if (heartbeatCfg is not null && heartbeatCfg.Enabled)
         {
-            // The path and the 120s threshold are written here as fixed values, not read from
-            // heartbeatCfg.
+            // The path and the 120s threshold are fixed values, not read from heartbeatCfg.
             log.LogInformation(
                 "EFFECTIVE_PLAN_HEARTBEAT enabled=YES path={Path} intervalSec={I} thresholdSec={T} — devices appear online in the panel only while beats arrive",
-                "/api/v1/sync/heartbeat",
+                HeartbeatReporter.HeartbeatPath,
                 heartbeatCfg.IntervalSeconds,
                 120);
         }

@@ -28,10 +28,9 @@ public static class Program
         // logs/ beside the executable.
         if (!Environment.UserInteractive)
         {
-            // 33554432 bytes is 32 MiB per file; with 2 archives kept, the log directory holds
-            // about 96 MiB at most.
-            const long rotationBytes = 33554432L;
-            const int keepArchives = 2;
+            // 32 MiB per file; with 2 archives kept, the log directory holds about 96 MiB at most.
+            const long rotationBytes = RotatingFileWriter.DefaultMaxBytes;
+            const int keepArchives = RotatingFileWriter.DefaultKeep;
             var logDir = Path.Combine(AppContext.BaseDirectory, "logs");
             Directory.CreateDirectory(logDir);
             string logPath = Path.Combine(logDir, "attendancehub_sync.log");
