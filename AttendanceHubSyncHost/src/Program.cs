@@ -11,11 +11,11 @@ using Microsoft.Extensions.DependencyInjection;
 namespace AttendanceHub.Sync.Host;
 
 /// <summary>
-/// PHASE1 composition root. It wires components together — it must contain NO business logic:
+/// Composition root. It wires components together — it must contain NO business logic:
 /// no decode, no dedupe, no ledger/upload decision. If something here ever needs an IF about a
-/// punch, the decision is in the wrong layer (Law 2, Law 5).
+/// punch, the decision is in the wrong layer.
 ///
-/// v3: runs as a Windows Service (UseWindowsService) while staying a plain console app for `dotnet
+/// Runs as a Windows Service (UseWindowsService) while staying a plain console app for `dotnet
 /// run` development. Ctrl+C handling is live only when a human owns the console; under SCM the
 /// service runs silent and is stopped by the service-stop signal.
 /// </summary>
@@ -117,7 +117,7 @@ public static class Program
                 log.LogError(ex, "UPLOAD_CONFIG_PARSE_FAILED — delivery stays disabled, acquisition unaffected");
             }
 
-            // PHASE1 MULTI-DEVICE AUTHORITY: Laravel is authoritative for the device list when
+            // MULTI-DEVICE AUTHORITY: Laravel is authoritative for the device list when
             // configured. A missing address or token is taken from the upload section.
             DevicesConfig? devicesCfgEarly = DevicesConfigParser.ParseFromFile(cfgPath);
             if (devicesCfgEarly is not null)

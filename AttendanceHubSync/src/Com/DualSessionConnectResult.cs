@@ -2,7 +2,7 @@ using AttendanceHub.Sync.Domain;
 
 namespace AttendanceHub.Sync.Com;
 
-/// <summary>Result of connecting both LIVE and READ zkemkeeper sessions via ConnectionOwner.</summary>
+/// <summary>Result of connecting both LIVE and READ zkemkeeper sessions via ComSession.</summary>
 public sealed record DualSessionConnectResult(
     string DeviceKey,
     int LiveOwnerThreadId,

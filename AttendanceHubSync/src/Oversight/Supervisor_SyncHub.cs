@@ -14,23 +14,22 @@ namespace AttendanceHub.Sync.Oversight;
 /// "conversation owner" contract is therefore STILL SATISFIED: each device has exactly
 /// one conversation owner — this supervisor — and never any cross-device cascade.
 ///
-/// This supervisor also OWNS (as of the Phase 2 persistence step) an optional
+/// This supervisor also OWNS an optional
 /// <see cref="ISyncStore"/> and an optional <see cref="LivePunchIngress"/>. When a
 /// store is wired (i.e. <see cref="SyncHub"/> was given one), the per-device
 /// <see cref="DeviceWorker"/> is constructed with a <see cref="ReconciliationPersistence"/>
 /// + this supervisor's <see cref="LivePunchIngress"/>, so:
 ///
 ///   - the startup / soft / urgent / hard-flap reconciliations are durably persisted
-///     (source:truth_sweep, idempotent) into this device's tblAttendDataHistory, and
-///   - the live ZKFP2 callback pushes land, WITHOUT DELAY, in the SAME persistence
-///     table (source:hot_push) via a bounded non-blocking buffer, and
+///     (source Reconciliation, idempotent) into this device's punch rows, and
+///   - the live OnAttTransactionEx callback pushes land, WITHOUT DELAY, in the SAME persistence
+///     table (source Realtime) via a bounded non-blocking buffer, and
 ///   - on a HARD flap (<see cref="ForceRecreateAsync"/>, or the worker's own hard-flap
 ///     path) the chain is recreated and a forced reconcile re-persists — still
 ///     idempotent, so the table is identical to continuous all-device operation.
 ///
 /// When no store is wired (<c>store == null</c>, e.g. unit / live-device-demo runs),
-/// both stay null and persistence is the local in-memory
-/// <see cref="AttendanceHub.Sync.Ingestion.CanonicalEventLog"/> — BIT-FOR-BIT the
+/// both stay null and read punches are logged as READ_PERSIST_SKIPPED, not stored — BIT-FOR-BIT the
 /// pre-persistence behaviour, so no other behaviour (timings, counts, recovery) changes.
 ///
 /// IDENTITY / CONCURRENCY / RECOVERY / KILL-SWITCH semantics are all unchanged — this
@@ -57,7 +56,7 @@ public sealed class Supervisor : IAsyncDisposable
 
     /// <summary>
     /// Create a supervisor for one device. Pass a <paramref name="store"/> to enable
-    /// persistence (reconciliations → tblAttendDataHistory, plus a 2048-deep
+    /// persistence (reconciliations → the punches table, plus a 2048-deep
     /// <see cref="LivePunchIngress"/> for prompt live push). Pass
     /// <c>store == null</c> for in-memory-only operation (unit / device demo).
     ///
@@ -94,7 +93,7 @@ public sealed class Supervisor : IAsyncDisposable
 
         // One PERSISTENCE pair per device, owned by this supervisor. Both operate on
         // this device_id only (DeviceId baked in). When _store == null both stay null
-        // and the worker falls back to the local in-memory CanonicalEventLog.
+        // and the worker stores nothing (READ_PERSIST_SKIPPED).
         ReconciliationPersistence? persistence = null;
         if (_store is not null)
         {
@@ -105,9 +104,8 @@ public sealed class Supervisor : IAsyncDisposable
                 capacity: 2048,
                 log: _loggerFactory.CreateLogger("LiveIngress:" + WorkerId),
                 ingestRetention: _ingestRetention);
-            // ReconciliationPersistence is the CanonicalEventLog PERSISTENCE AGENT: it
-            // writes through to the canonical log AND tags each genuinely-new row
-            // reconcile_cycle_id (the cycle lineage). Same canonical ISyncStore here.
+            // ReconciliationPersistence upserts each read's rows into the same ISyncStore
+            // and advances the device's watermark only after a fully committed batch.
             persistence = new ReconciliationPersistence(
                 _store, _futureTolerance,
                 _loggerFactory.CreateLogger("Recon:" + WorkerId),
@@ -120,7 +118,7 @@ public sealed class Supervisor : IAsyncDisposable
         // The supervisor constructs+owns the per-device worker, threading the
         // persistence pair through the DeviceWorker seam. The SAME pair (the same
         // LivePunchIngress instance) survives a hard-flap recreate across both
-        // logical Marshals — the chain is genuinely recreated, ownership is not
+        // sessions — the chain is genuinely recreated, ownership is not
         // mutated.
         _worker = new DeviceWorker(
             runtime.LiveSession,
@@ -136,7 +134,7 @@ public sealed class Supervisor : IAsyncDisposable
 
     /// <summary>
     /// Recreate this supervisor's device chain in place under ITS ownership: tears
-    /// down worker + both logical Marshalls and constructs FRESH ones (new rental
+    /// down worker + both sessions and constructs FRESH ones (new session
     /// generation), WITH its persistence wired so the forced post-recreate reconcile
     /// re-persists (idempotent). Observable; never opaque.
     /// </summary>
@@ -160,7 +158,7 @@ public sealed class Supervisor : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // The supervisor owns the whole chain: DeviceWorker tears the chain down and
-        // disposes both logical Marshalls.
+        // disposes both sessions.
         if (_worker is not null)
         {
             // The worker goes first so nothing is still pushing into the ingress when the ingress
@@ -183,13 +181,13 @@ public sealed class Supervisor : IAsyncDisposable
 /// Holds one <see cref="Supervisor"/> per device and applies a reconcilable device list to
 /// the LIVE set: starts ONLY NEW device IDs, LEAVES existing ones untouched, and STOPS +
 /// disposes ONLY removed ones (disposing a removed Supervisor tears down its
-/// DeviceWorker AND its whole session chain, which disposes both logical Marshalls). NEVER
+/// DeviceWorker AND its whole session chain, which disposes both sessions). NEVER
 /// rebuilds the list wholesale (which would bounce every device), NEVER reconnects devices
 /// that weren't removed.
 ///
 /// When constructed WITH a store, each new device's <see cref="Supervisor"/> is handed the
 /// same store so its <see cref="DeviceWorker"/> persists reconciliations into THAT
-/// device's tblAttendDataHistory. DeviceWorker (the FOUNDATION) and the session chain are
+/// device's punch rows. DeviceWorker (the FOUNDATION) and the session chain are
 /// UNTOUCHED — persistence is layered onto the per-device worker seam, additively. With no
 /// store (demo) each Supervisor runs in-memory only and behaviour is unchanged.
 /// </summary>
@@ -253,7 +251,7 @@ public sealed class SyncHub : IAsyncDisposable
             var removed = 0;
 
             // Start supervisors for NEW device IDs. LEAVE existing device IDs
-            // alone — their supervisors and WinSockets keep running, untouched.
+            // alone — their supervisors and connections keep running, untouched.
             foreach (var device in devices)
             {
                 // A duplicate ID in one list starts only once, because the first occurrence is
@@ -284,7 +282,7 @@ public sealed class SyncHub : IAsyncDisposable
 
             // STOP + dispose ONLY the supervisors whose device ID was removed. The rest
             // are untouched. Disposing the supervisor tears its DeviceWorker down and
-            // its whole session chain down, which disposes both logical Marshalls.
+            // its whole session chain down, which disposes both sessions.
             var expected = devices.Select(d => d.DeviceId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Keys are copied first so entries can be removed while iterating.
             foreach (var key in _supervisors.Keys.ToList())

@@ -6,7 +6,7 @@ namespace AttendanceHub.Sync.Reconciliation;
 /// Normalized result of one reconciliation read. Carries the status of the read, the
 /// counts, the error (if any), and the raw records. Forms the audit record per read.
 ///
-/// Records are kept here for the in-memory Phase 1.5 pipeline; durability/audit is
+/// Records are kept here for the in-memory pipeline; durability/audit is
 /// additive.
 /// </summary>
 public sealed record NormalizedReadResult(

@@ -8,6 +8,6 @@ using AttendanceHub.Sync.Domain;
 public sealed record ReadCapabilityAssessment(
     string DeviceId,
     DeviceReadCapability Classification,
-    string RecommendedPhase3Path,
+    string RecommendedPath,
     string Evidence,
     System.DateTimeOffset AssessedAt);

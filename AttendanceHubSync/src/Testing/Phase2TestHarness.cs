@@ -6,7 +6,7 @@ using AttendanceHub.Sync.Reconciliation;
 namespace AttendanceHub.Sync.Testing;
 
 /// <summary>
-/// Phase-2-only harness (USB/UDP comparison + coexistence + long-read stability). No SQLite, no DeviceWorker,
+/// Device-trial harness (USB/UDP comparison + coexistence + long-read stability). No SQLite, no DeviceWorker,
 /// no uploader. Wraps one <see cref="ReadApiProbeService"/> so the existing dispose/probe code is reused.
 /// </summary>
 public sealed class Phase2TestHarness
@@ -94,7 +94,7 @@ public sealed class Phase2TestHarness
     }
 
     /// <summary>Repeated full reads + an optional session recreate (owner-thread teardown/recreate), to check
-    /// stability — particularly that the long read does NOT silently kill the receiver (design §7.1 note).</summary>
+    /// stability — particularly that the long read does NOT silently kill the receiver.</summary>
     public async Task<LongReadStabilityResult> RunLongReadStabilityAsync(
         int longReadCount, TimeSpan lookback, int maxRecords, bool includeRecreate, CancellationToken ct = default)
     {
