@@ -1,9 +1,6 @@
-using System;
 using System.Diagnostics;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading.Tasks;
 using AttendanceHub.Sync.Com;
 using AttendanceHub.Sync.Domain;
 using Microsoft.Extensions.Logging;

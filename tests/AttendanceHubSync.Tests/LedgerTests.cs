@@ -1,6 +1,5 @@
 using AttendanceHub.Sync.Domain;
 using AttendanceHub.Sync.Ingestion;
-using AttendanceHub.Sync.Persistence;
 using AttendanceHub.Sync.Persistence.Sqlite;
 using AttendanceHub.Sync.Upload;
 using Microsoft.Data.Sqlite;

@@ -1,9 +1,6 @@
 using AttendanceHub.Sync.Com;
 using AttendanceHub.Sync.Workers;
-using AttendanceHub.Sync.Telemetry;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
-using System.Security.Cryptography;
 
 namespace AttendanceHub.Sync.Oversight;
 

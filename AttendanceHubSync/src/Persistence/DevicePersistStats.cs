@@ -1,5 +1,3 @@
-using System;
-
 namespace AttendanceHub.Sync.Persistence;
 
 /// <summary>

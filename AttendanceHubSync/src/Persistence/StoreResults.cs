@@ -1,7 +1,4 @@
-using System.Text.Json;
 using AttendanceHub.Sync.Domain;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging;
 
 namespace AttendanceHub.Sync.Persistence;
 

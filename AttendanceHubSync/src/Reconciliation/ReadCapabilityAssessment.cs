@@ -1,7 +1,5 @@
 namespace AttendanceHub.Sync.Reconciliation;
 
-using AttendanceHub.Sync.Domain;
-
 /// <summary>
 /// Assessment of a device's read-side capability based on probe results.
 /// </summary>

@@ -1,7 +1,5 @@
 namespace AttendanceHub.Sync.Reconciliation;
 
-using AttendanceHub.Sync.Domain;
-
 /// <summary>
 /// Current sync-window state for a device.
 /// </summary>

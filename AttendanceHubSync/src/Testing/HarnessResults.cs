@@ -1,10 +1,5 @@
-using AttendanceHub.Sync.Com;
 using AttendanceHub.Sync.Domain;
 using AttendanceHub.Sync.Reconciliation;
-using AttendanceHub.Sync.Workers;
-using Microsoft.Data.Sqlite;
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
 
 namespace AttendanceHub.Sync.Testing;
 

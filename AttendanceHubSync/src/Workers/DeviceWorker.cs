@@ -1,9 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Threading;
 using System.Threading.Channels;
-using System.Threading.Tasks;
 using AttendanceHub.Sync.Domain;
 using AttendanceHub.Sync.Ingestion;
 using Microsoft.Extensions.Logging;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace AttendanceHub.Sync.Persistence.Sqlite;
 
 internal static class SqliteSchema
